@@ -1,0 +1,245 @@
+namespace ADA3UA
+{
+    using System;
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using System.Drawing;
+    using System.IO;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+    using System.Windows.Forms;
+
+    public class Form2 : Form
+    {
+        public StreamWriter sw;
+        public StreamReader sr;
+        public StreamReader err;
+        public Thread progress_thread;
+        public Thread proc_thread;
+        public Process proc;
+        private OpenFileDialog openFileDialog_prog;
+        public string programmer_info;
+        private RichTextBox programmer_log;
+        private Button button1;
+        private Button button_Start_aktualizacja;
+        private Container components;
+
+        public Form2()
+        {
+            bool disposing = false;
+            try
+            {
+                this.InitializeComponent();
+                this.programmer_log.Text = "";
+                this.programmer_log.Text = "Aktualizacja oprogramowania wewnętrznego urządzenia." + 
+                    "\r\rWyłącz zasilanie urządzenia, po czym wcisnij i przytrzymaj klawisz ENTER na panelu wskaźnika (skrajny przycisk z prawej)" +
+                    "i ponownie włącz zasilanie urządzenia.Trzymaj wcisniety klawisz do czasu aż napis Update na wyświetlaczu nie zacznie migać (około 3 sek.), po czym puść klawisz" +
+                    "\rUżyj klawisza Start i wybierz odpowiedni plik HEX." +
+                    "\rPodczas programowania  nie odłączaj od urządzenia zasilania i przewodu do komunikacji z komputerem." +
+                    "\rPo zaprogramowaniu urządzenia pojawi się raport." +
+                    "\rNowe wersje oprogramowania: www.vendor.example\r\r";
+                disposing = true;
+            }
+            finally
+            {
+                if (!disposing)
+                {
+                    base.Dispose(true);
+                }
+            }
+        }
+
+        public void progress_show()
+        {
+            if (this.proc.HasExited)
+            {              
+                this.programmer_log.AppendText("\r\r");
+
+                string txt2;
+
+                if (!this.sr.EndOfStream)
+                {
+                    do 
+                    {
+                        string txt = this.sr.ReadLine();
+                        this.programmer_log.AppendText(txt + "\r");
+                        this.programmer_log.Refresh();
+                        this.programmer_log.ScrollToCaret();
+                        Thread.Sleep(50);
+                    }
+                    while (!this.sr.EndOfStream);
+                }
+
+                if (!this.err.EndOfStream)
+                {
+                    do
+                    {
+                        txt2 = this.err.ReadLine();
+                        this.programmer_log.AppendText(txt2 + "\r");
+                        this.programmer_log.Refresh();
+                        this.programmer_log.ScrollToCaret();
+                        Thread.Sleep(50);
+                    }
+                    while (!this.err.EndOfStream);
+                }
+                this.programmer_thread_stop();
+            }
+            else
+            {
+                this.programmer_log.AppendText("*");
+                this.programmer_log.Refresh();
+                this.programmer_log.ScrollToCaret();
+                Thread.Sleep(200);
+            }
+        }
+
+        public void programmer_thread_stop()
+        {
+            Thread thread1 = this.progress_thread;
+            if (thread1 != null)
+            {
+                thread1.Interrupt();
+            }
+        }
+
+        public void programmer_thread()
+        {
+            MethodInvoker caller = new MethodInvoker(this.progress_show);
+            try
+            {
+                while (true)
+                {
+                    this.BeginInvoke(caller);
+                    Thread.Sleep(200);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void DisposeComponents()
+        {
+            if (this.components != null)
+            {
+                ((IDisposable)this.components).Dispose();
+            }
+        }
+
+        private void InitializeComponent()
+        {
+            ComponentResourceManager manager = new ComponentResourceManager(typeof(Form2));
+            this.programmer_log = new RichTextBox();
+            this.button1 = new Button();
+            this.button_Start_aktualizacja = new Button();
+            this.openFileDialog_prog = new OpenFileDialog();
+            this.SuspendLayout();
+            this.programmer_log.BackColor = SystemColors.Window;
+            this.programmer_log.Location = new Point(12, 0x18);
+            this.programmer_log.Name = "programmer_log";
+            this.programmer_log.ReadOnly = true;
+            this.programmer_log.Size = new Size(0x1b5, 0xc9);
+            this.programmer_log.TabIndex = 0;
+            this.programmer_log.Text = "";
+            this.button1.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold, GraphicsUnit.Point, 0xee);
+            this.button1.Image = (Image)manager.GetObject("button1.Image");
+            this.button1.ImageAlign = ContentAlignment.MiddleRight;
+            this.button1.Location = new Point(0xf3, 0xf4);
+            this.button1.Name = "button1";
+            this.button1.Size = new Size(0x6c, 40);
+            this.button1.TabIndex = 1;
+            this.button1.Text = "Zamknij";
+            this.button1.TextAlign = ContentAlignment.MiddleLeft;
+            this.button1.UseVisualStyleBackColor = true;
+            this.button1.Click += new EventHandler(this.button1_Click);
+            this.button_Start_aktualizacja.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold, GraphicsUnit.Point, 0xee);
+            this.button_Start_aktualizacja.Image = (Image)manager.GetObject("button_Start_aktualizacja.Image");
+            this.button_Start_aktualizacja.ImageAlign = ContentAlignment.MiddleRight;
+            this.button_Start_aktualizacja.Location = new Point(0x65, 0xf4);
+            this.button_Start_aktualizacja.Name = "button_Start_aktualizacja";
+            this.button_Start_aktualizacja.Size = new Size(0x71, 40);
+            this.button_Start_aktualizacja.TabIndex = 2;
+            this.button_Start_aktualizacja.Text = "Rozpocznij";
+            this.button_Start_aktualizacja.TextAlign = ContentAlignment.MiddleLeft;
+            this.button_Start_aktualizacja.UseVisualStyleBackColor = true;
+            this.button_Start_aktualizacja.Click += new EventHandler(this.button_Start_aktualizacja_Click);
+            this.openFileDialog_prog.FileName = "openFileDialog1";
+            base.AutoScaleDimensions = new SizeF(6f, 13f);
+            base.AutoScaleMode = AutoScaleMode.Font;
+            base.ClientSize = new Size(0x1cd, 0x128);
+            base.Controls.Add(this.button_Start_aktualizacja);
+            base.Controls.Add(this.button1);
+            base.Controls.Add(this.programmer_log);
+            base.FormBorderStyle = FormBorderStyle.FixedDialog;
+            base.MaximizeBox = false;
+            base.MinimizeBox = false;
+            base.Name = "Form2";
+            base.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = "MD100A - aktualizacja oprogramowania urządzenia";
+            this.ResumeLayout(false);
+        }
+
+        private void button_Start_aktualizacja_Click(Object sender, EventArgs e)
+        {
+            this.proc = new Process();
+            this.openFileDialog_prog.Filter = "Intel HEX File|*.hex";
+            this.openFileDialog_prog.FileName = "";
+            this.openFileDialog_prog.Title = "Wybierz nazwę pliku";
+            this.openFileDialog_prog.ShowDialog();
+            if (this.openFileDialog_prog.FileName != "")
+            {
+                ProcessStartInfo info1 = new ProcessStartInfo();
+                ThreadStart start1 = new ThreadStart(this.programmer_thread);
+                Thread thread1 = new Thread(start1);
+                string text1 = "-dATmega16 -pf -vf -if\"" + this.openFileDialog_prog.FileName + 
+                    "\" -e";
+                info1.FileName = "avrosp.exe";
+                info1.WorkingDirectory = Directory.GetCurrentDirectory();
+                info1.Arguments = text1;
+                info1.UseShellExecute = false;
+                info1.RedirectStandardInput = true;
+                info1.RedirectStandardError = true;
+                info1.RedirectStandardOutput = true;
+                info1.CreateNoWindow = true;
+                this.progress_thread = thread1;
+                thread1.IsBackground = true;
+                this.proc.StartInfo = info1;
+                this.programmer_log.AppendText("Wejscie w tryb programowania......czekaj\r\r");
+                this.progress_thread.Start();
+                this.proc.Start();
+                this.sw = this.proc.StandardInput;
+                this.sr = this.proc.StandardOutput;
+                this.err = this.proc.StandardError;
+                this.sw.AutoFlush = true;
+            }
+            else
+            {
+                this.programmer_log.Text = "Nie wybrano nazwy pliku\n";
+            }
+        }
+
+        private void button1_Click(Object sender, EventArgs e)
+        {
+            this.Close();
+        }
+
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    this.DisposeComponents();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                base.Dispose(false);
+            }
+        }
+    }
+}

@@ -39,7 +39,6 @@ namespace avrosp
                     throw new Exception("Cannot read file " + file + ": " + ex.Message);
                 }
                 List<KeyValuePair<int, byte[]>> records = new List<KeyValuePair<int, byte[]>>();
-                int count = 0, low = flash.Length, high = -1;
                 for (int i = 0; i < lines.Length; i++)
                 {
                     string line = lines[i].Trim();
@@ -48,7 +47,7 @@ namespace avrosp
                     if (line[0] == ':' && line.Length >= 11 && line.Length % 2 == 1)
                     {
                         rec = new byte[(line.Length - 1) / 2];
-                        for (int j = 0; j < rec.Length && rec != null; j++)
+                        for (int j = 0; rec != null && j < rec.Length; j++)
                         {
                             if (!byte.TryParse(line.Substring(1 + 2 * j, 2), NumberStyles.HexNumber, null, out rec[j])) rec = null;
                         }
@@ -81,6 +80,7 @@ namespace avrosp
                 }
                 if (program)
                 {
+                    int count = 0, low = flash.Length, high = -1;
                     foreach (KeyValuePair<int, byte[]> r in records)
                     {
                         r.Value.CopyTo(flash, r.Key);

@@ -2,6 +2,8 @@ namespace ADA3UA.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Threading;
@@ -10,15 +12,16 @@ namespace ADA3UA.Tests
 
     public class Form2Tests
     {
+        private readonly Form2 form = new Form2();
+
         private static IEnumerable<Control> All(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
 
         // Clicks "Rozpocznij" and answers Mono's file dialog with the file, or cancels it when file is null.
-        private static string Update(string file)
+        private string Update(string file)
         {
-            Form2 form = new Form2();
             form.Show();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             timer.Interval = 300;
@@ -51,10 +54,24 @@ namespace ADA3UA.Tests
             return path;
         }
 
+        // Runs the update from a new folder that holds the given avrosp.exe script, or none.
+        private string UpdateIn(string avrosp, string file)
+        {
+            string folder = Directory.GetCurrentDirectory(), dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            if (avrosp != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "avrosp.exe"), avrosp);
+                Process.Start("chmod", "+x " + Path.Combine(dir, "avrosp.exe")).WaitForExit();
+            }
+            Directory.SetCurrentDirectory(dir);
+            try { return Update(file); }
+            finally { Directory.SetCurrentDirectory(folder); }
+        }
+
         [Fact]
         public void StartShowsInstructions()
         {
-            Form2 form = new Form2();
             form.Show();
             Assert.Equal("MD100A - aktualizacja oprogramowania urządzenia", form.Text);
             Assert.Contains("Użyj klawisza Start i wybierz odpowiedni plik HEX.", form.Controls["programmer_log"].Text);
@@ -64,7 +81,6 @@ namespace ADA3UA.Tests
         [Fact]
         public void ZamknijClosesTheDialog()
         {
-            Form2 form = new Form2();
             form.Show();
             ((Button)form.Controls["button1"]).PerformClick();
             Assert.True(form.IsDisposed);
@@ -91,6 +107,21 @@ namespace ADA3UA.Tests
             string log = Update(Hex("bad.hex", ":0400000001020304F2", ":03001000AABBCCBD", ":00000001FF"));
             Assert.Contains("Line 2: wrong checksum", log);
             Assert.DoesNotContain("Programmed", log);
+        }
+
+        [Fact]
+        public void UpdateTakesInOutputLargerThanThePipe()
+        {
+            string log = UpdateIn("#!/bin/sh\ntimeout 10 sh -c \"head -c 100000 /dev/zero | tr '\\\\0' '#'\"\n", Hex("ok.hex", ":00000001FF"));
+            Assert.Contains(new string('#', 100000), log);
+        }
+
+        [Fact]
+        public void UpdateWithoutTheProgrammerPollsNothing()
+        {
+            Assert.Throws<Win32Exception>(() => UpdateIn(null, Hex("ok.hex", ":00000001FF")));
+            Assert.False(form.progress_thread.IsAlive);
+            form.Close();
         }
     }
 }

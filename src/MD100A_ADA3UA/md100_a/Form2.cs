@@ -7,6 +7,7 @@ namespace ADA3UA
     using System.IO;
     using System.Runtime.InteropServices;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Windows.Forms;
 
     public class Form2 : Form
@@ -17,6 +18,7 @@ namespace ADA3UA
         public Thread progress_thread;
         public Thread proc_thread;
         public Process proc;
+        public Task proc_output;
         private OpenFileDialog openFileDialog_prog;
         public string programmer_info;
         private RichTextBox programmer_log;
@@ -51,7 +53,7 @@ namespace ADA3UA
 
         public void progress_show()
         {
-            if (this.proc.HasExited)
+            if (this.proc.HasExited && this.proc_output.IsCompleted)
             {              
                 this.programmer_log.AppendText("\r\r");
 
@@ -205,11 +207,15 @@ namespace ADA3UA
                 thread1.IsBackground = true;
                 this.proc.StartInfo = info1;
                 this.programmer_log.AppendText("Wejscie w tryb programowania......czekaj\r\r");
-                this.progress_thread.Start();
                 this.proc.Start();
+                this.progress_thread.Start();
                 this.sw = this.proc.StandardInput;
-                this.sr = this.proc.StandardOutput;
-                this.err = this.proc.StandardError;
+                this.sr = new StreamReader(new MemoryStream(), this.proc.StandardOutput.CurrentEncoding);
+                this.err = new StreamReader(new MemoryStream(), this.proc.StandardError.CurrentEncoding);
+                // avrosp's output is read while it runs: with a full pipe it would wait and never exit
+                this.proc_output = Task.WhenAll(this.proc.StandardOutput.BaseStream.CopyToAsync(this.sr.BaseStream),
+                    this.proc.StandardError.BaseStream.CopyToAsync(this.err.BaseStream))
+                    .ContinueWith(t => this.sr.BaseStream.Position = this.err.BaseStream.Position = 0);
                 this.sw.AutoFlush = true;
             }
             else

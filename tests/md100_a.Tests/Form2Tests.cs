@@ -82,7 +82,7 @@ namespace ADA3UA.Tests
         public void ZamknijClosesTheDialog()
         {
             form.Show();
-            ((Button)form.Controls["button1"]).PerformClick();
+            ((Button)form.Controls["button_Zamknij"]).PerformClick();
             Assert.True(form.IsDisposed);
         }
 

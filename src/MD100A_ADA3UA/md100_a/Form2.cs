@@ -22,7 +22,7 @@ namespace ADA3UA
         private OpenFileDialog openFileDialog_prog;
         public string programmer_info;
         private RichTextBox programmer_log;
-        private Button button1;
+        private Button button_Zamknij;
         private Button button_Start_aktualizacja;
         private Container components;
 
@@ -132,7 +132,7 @@ namespace ADA3UA
         {
             ComponentResourceManager manager = new ComponentResourceManager(typeof(Form2));
             this.programmer_log = new RichTextBox();
-            this.button1 = new Button();
+            this.button_Zamknij = new Button();
             this.button_Start_aktualizacja = new Button();
             this.openFileDialog_prog = new OpenFileDialog();
             this.SuspendLayout();
@@ -143,17 +143,17 @@ namespace ADA3UA
             this.programmer_log.Size = new Size(0x1b5, 0xc9);
             this.programmer_log.TabIndex = 0;
             this.programmer_log.Text = "";
-            this.button1.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold, GraphicsUnit.Point, 0xee);
-            this.button1.Image = (Image)manager.GetObject("button1.Image");
-            this.button1.ImageAlign = ContentAlignment.MiddleRight;
-            this.button1.Location = new Point(0xf3, 0xf4);
-            this.button1.Name = "button1";
-            this.button1.Size = new Size(0x6c, 40);
-            this.button1.TabIndex = 1;
-            this.button1.Text = "Zamknij";
-            this.button1.TextAlign = ContentAlignment.MiddleLeft;
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new EventHandler(this.button1_Click);
+            this.button_Zamknij.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold, GraphicsUnit.Point, 0xee);
+            this.button_Zamknij.Image = (Image)manager.GetObject("button_Zamknij.Image");
+            this.button_Zamknij.ImageAlign = ContentAlignment.MiddleRight;
+            this.button_Zamknij.Location = new Point(0xf3, 0xf4);
+            this.button_Zamknij.Name = "button_Zamknij";
+            this.button_Zamknij.Size = new Size(0x6c, 40);
+            this.button_Zamknij.TabIndex = 1;
+            this.button_Zamknij.Text = "Zamknij";
+            this.button_Zamknij.TextAlign = ContentAlignment.MiddleLeft;
+            this.button_Zamknij.UseVisualStyleBackColor = true;
+            this.button_Zamknij.Click += new EventHandler(this.button_Zamknij_Click);
             this.button_Start_aktualizacja.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold, GraphicsUnit.Point, 0xee);
             this.button_Start_aktualizacja.Image = (Image)manager.GetObject("button_Start_aktualizacja.Image");
             this.button_Start_aktualizacja.ImageAlign = ContentAlignment.MiddleRight;
@@ -170,7 +170,7 @@ namespace ADA3UA
             base.AutoScaleMode = AutoScaleMode.Font;
             base.ClientSize = new Size(0x1cd, 0x128);
             base.Controls.Add(this.button_Start_aktualizacja);
-            base.Controls.Add(this.button1);
+            base.Controls.Add(this.button_Zamknij);
             base.Controls.Add(this.programmer_log);
             base.FormBorderStyle = FormBorderStyle.FixedDialog;
             base.MaximizeBox = false;
@@ -224,7 +224,7 @@ namespace ADA3UA
             }
         }
 
-        private void button1_Click(Object sender, EventArgs e)
+        private void button_Zamknij_Click(Object sender, EventArgs e)
         {
             this.Close();
         }

@@ -5,7 +5,6 @@ namespace ADA3UA
     using System.Diagnostics;
     using System.Drawing;
     using System.IO;
-    using System.Runtime.InteropServices;
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows.Forms;
@@ -124,7 +123,7 @@ namespace ADA3UA
         {
             if (this.components != null)
             {
-                ((IDisposable)this.components).Dispose();
+                this.components.Dispose();
             }
         }
 
@@ -191,8 +190,7 @@ namespace ADA3UA
             if (this.openFileDialog_prog.FileName != "")
             {
                 ProcessStartInfo info1 = new ProcessStartInfo();
-                ThreadStart start1 = new ThreadStart(this.programmer_thread);
-                Thread thread1 = new Thread(start1);
+                Thread thread1 = new Thread(new ThreadStart(this.programmer_thread));
                 string text1 = "-dATmega16 -pf -vf -if\"" + this.openFileDialog_prog.FileName + 
                     "\" -e";
                 info1.FileName = "avrosp.exe";
@@ -229,7 +227,7 @@ namespace ADA3UA
             this.Close();
         }
 
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {

@@ -27,7 +27,7 @@ namespace ADA3UA
 
         public Form2()
         {
-            bool disposing = false;
+            bool initialized = false;
             try
             {
                 this.InitializeComponent();
@@ -39,11 +39,11 @@ namespace ADA3UA
                     "\rPodczas programowania  nie odłączaj od urządzenia zasilania i przewodu do komunikacji z komputerem." +
                     "\rPo zaprogramowaniu urządzenia pojawi się raport." +
                     "\rNowe wersje oprogramowania: www.vendor.example\r\r";
-                disposing = true;
+                initialized = true;
             }
             finally
             {
-                if (!disposing)
+                if (!initialized)
                 {
                     base.Dispose(true);
                 }
@@ -191,11 +191,11 @@ namespace ADA3UA
             {
                 ProcessStartInfo info1 = new ProcessStartInfo();
                 Thread thread1 = new Thread(new ThreadStart(this.programmer_thread));
-                string text1 = "-dATmega16 -pf -vf -if\"" + this.openFileDialog_prog.FileName + 
+                string arguments = "-dATmega16 -pf -vf -if\"" + this.openFileDialog_prog.FileName + 
                     "\" -e";
                 info1.FileName = "avrosp.exe";
                 info1.WorkingDirectory = Directory.GetCurrentDirectory();
-                info1.Arguments = text1;
+                info1.Arguments = arguments;
                 info1.UseShellExecute = false;
                 info1.RedirectStandardInput = true;
                 info1.RedirectStandardError = true;

@@ -61,8 +61,9 @@ namespace ADA3UA.Tests
             Directory.CreateDirectory(dir);
             if (avrosp != null)
             {
-                File.WriteAllText(Path.Combine(dir, "avrosp.exe"), avrosp);
-                Process.Start("chmod", "+x " + Path.Combine(dir, "avrosp.exe")).WaitForExit();
+                string tool = Path.Combine(dir, "avrosp.exe");
+                File.WriteAllText(tool, avrosp);
+                Process.Start("chmod", "+x " + tool).WaitForExit();
             }
             Directory.SetCurrentDirectory(dir);
             try { return Update(file); }
